@@ -237,7 +237,8 @@ internal sealed class DirectionTabs : TabControl
     private void ResizeTabs()
     {
         // Tab sizes are defined at 96 DPI. At 144 DPI the size becomes 165 by 57.
-        ItemSize = new Size(110 * DeviceDpi / 96, 38 * DeviceDpi / 96);
+        using (Graphics graphics = CreateGraphics())
+            ItemSize = new Size(110 * (int)graphics.DpiX / 96, 38 * (int)graphics.DpiX / 96);
     }
 
     protected override void OnDrawItem(DrawItemEventArgs e)
@@ -251,7 +252,7 @@ internal sealed class DirectionTabs : TabControl
         using (SolidBrush backing = new SolidBrush(background))
             e.Graphics.FillRectangle(backing, e.Bounds);
         System.Drawing.Drawing2D.GraphicsState state = e.Graphics.Save();
-        float scale = DeviceDpi / 96f;
+        float scale = e.Graphics.DpiX / 96f;
         // Centres a 74 by 22 unit icon drawing, scaled to the DPI. The drawing commands below use
         // those units.
         e.Graphics.TranslateTransform(e.Bounds.Left + (e.Bounds.Width - 74 * scale) / 2, e.Bounds.Top + (e.Bounds.Height - 22 * scale) / 2);
@@ -265,7 +266,7 @@ internal sealed class DirectionTabs : TabControl
             }
             else
             {
-                // Tab 0 draws PC then phone, and tab 1 draws phone then PC. The arrow always
+                // Tab 0 draws phone then PC, and tab 1 draws PC then phone. The arrow always
                 // points from left to right.
                 DrawDevice(e.Graphics, icon, 0, e.Index == 0);
                 e.Graphics.DrawLine(icon, 29, 11, 45, 11);

@@ -88,7 +88,8 @@ internal sealed class WifiPage : TabPage
         {
             // The size is capped at 260 px at 96 DPI and scales with DPI. For example, at 144 DPI
             // the cap is 390 px.
-            var edge = Math.Min(260 * DeviceDpi / 96, Math.Min(qrFrame.ClientSize.Width, qrFrame.ClientSize.Height));
+            using var graphics = qrFrame.CreateGraphics();
+            var edge = Math.Min(260 * (int)graphics.DpiX / 96, Math.Min(qrFrame.ClientSize.Width, qrFrame.ClientSize.Height));
             qr.SetBounds((qrFrame.ClientSize.Width - edge) / 2, (qrFrame.ClientSize.Height - edge) / 2, edge, edge);
         };
         layout.Controls.Add(qrFrame, 0, 4);

@@ -9,12 +9,7 @@ using System.Runtime.CompilerServices;
 using System.Runtime.Serialization.Json;
 using System.Windows.Forms;
 using Loopback;
-using Windows.Devices.Bluetooth.Advertisement;
-using Windows.Devices.Bluetooth;
 using Windows.Devices.Enumeration;
-using Windows.Media.Playback;
-using Windows.Media;
-using Windows.Media.Core;
 
 [assembly: System.Reflection.AssemblyVersion("1.1.6.0")]
 
