@@ -23,7 +23,7 @@ using Microsoft.Win32;
 // into the executable.
 internal sealed class DesktopAccount
 {
-    const string Site = "https://desktop-link.example";
+    static readonly string Site = Environment.GetEnvironmentVariable("CYDEDOR_ACCOUNT_SITE") ?? "https://desktop-link.example";
     const string RegistryPath = @"Software\CydeDor";
     const string SessionValue = "DesktopSession";
     static readonly HttpClient Http;
@@ -334,7 +334,7 @@ internal sealed class DesktopAccount
                 {
                     try
                     {
-                        ProcessStartInfo open = new ProcessStartInfo("https://desktop-link.example/_desktop/link?id=" + start.Id);
+                        ProcessStartInfo open = new ProcessStartInfo(Site + "/_desktop/link?id=" + start.Id);
                         open.UseShellExecute = true;
                         Process.Start(open);
                         await callback.Wait(state, async code =>
@@ -468,7 +468,7 @@ internal sealed class DesktopAccount
         };
         // The paths used by Send are relative ("session", "start"), so they resolve under this
         // base address. The 10-second timeout applies to every request, including the exchange.
-        Http = new HttpClient(handler) { BaseAddress = new Uri("https://desktop-link.example/_desktop/"), Timeout = TimeSpan.FromSeconds(10) };
+        Http = new HttpClient(handler) { BaseAddress = new Uri(Site + "/_desktop/"), Timeout = TimeSpan.FromSeconds(10) };
     }
     [DataContract] sealed class RelaySummary
     {

@@ -9,7 +9,8 @@ using System.Threading.Tasks;
 using Microsoft.Win32;
 
 internal sealed class DesktopUsage : IDisposable {
-  private const string RegistryPath = @"Software\CydeDor", Preference = "ShareClientUsageStatistics", Endpoint = "https://api.usage-host.example/api/desktop-usage/";
+  private const string RegistryPath = @"Software\CydeDor", Preference = "ShareClientUsageStatistics";
+  private static readonly string Endpoint = Environment.GetEnvironmentVariable("CYDEDOR_USAGE_ENDPOINT") ?? "https://api.usage-host.example/api/desktop-usage/";
   private const int ReportTimeoutMs = 2000, CloseTimeoutMs = 4000;
   /// <summary>
   /// Redirects and cookies are disabled; the infinite timeout leaves every time limit to the

@@ -13,7 +13,7 @@ using Microsoft.Win32;
 
 internal static class UpdateService
 {
-    private const string DownloadRoot = "https://updates.example/downloads/";
+    private static readonly string DownloadRoot = Environment.GetEnvironmentVariable("CYDEDOR_UPDATE_ROOT") ?? "https://updates.example/downloads/";
     private const string ReleaseNotes = "https://product.example/#windows-download";
     private const string SettingsKey = "Software\\CydeDor";
     /// <summary>
