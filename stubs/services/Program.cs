@@ -40,10 +40,10 @@ static class Program
             else if (args[index] == "--downloads") downloads = args[++index];
             else if (args[index] == "--store-session") storeSession = true;
         }
+        if (storeSession) StoreSession(NewSession(member));
         var listener = new HttpListener();
         listener.Prefixes.Add("http://127.0.0.1:" + port + "/");
         listener.Start();
-        if (storeSession) StoreSession(NewSession(member));
         Console.WriteLine("listening on http://127.0.0.1:" + port + "/ as " + member);
         Task.Run(() => Accept(listener));
         string line;
