@@ -80,6 +80,8 @@ internal sealed class UpdatePanel : FlowLayoutPanel {
             CheckFailed(manual);
         } catch (IOException) {
             CheckFailed(manual);
+        } catch (InvalidDataException) {
+            CheckFailed(manual);
         } catch (SerializationException) {
             CheckFailed(manual);
         } catch (XmlException) {

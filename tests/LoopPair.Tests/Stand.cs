@@ -169,6 +169,17 @@ public sealed class Stand : IDisposable
         }
     }
 
+    /// <summary>
+    /// Runs the message loop until the task that start begins has finished.
+    /// </summary>
+    internal static void Complete(Func<Task> start)
+    {
+        SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
+        var task = start();
+        Wait(() => task.IsCompleted);
+        task.GetAwaiter().GetResult();
+    }
+
     internal static IEnumerable<Control> All(Control root)
     {
         return root.Controls.Cast<Control>().SelectMany(child => new[] { child }.Concat(All(child)));
