@@ -221,7 +221,7 @@ namespace Loopback
                 connection?.Dispose();
                 connection = null;
                 settingsMenu.Dispose();
-                lifetime.Dispose();
+                lifetime.Cancel();
             }
             base.Dispose(disposing);
         }

@@ -98,7 +98,7 @@ public sealed class AccountTests
             }
             Assert.False(waiting.IsCompleted);
             Assert.Contains("Signed in to LoopPair.", request("state=" + state + "&code=" + code, host));
-            Assert.True(waiting.Wait(5000));
+            Stand.Wait(() => waiting.IsCompleted);
             Assert.Equal(code, received);
         }
     }
