@@ -1,4 +1,5 @@
 using System;
+using System.Diagnostics;
 using System.Linq;
 using System.Threading;
 using System.Windows.Forms;
@@ -73,6 +74,46 @@ public sealed class AccountTests
             Assert.True(signedOut);
             Assert.Null(StoredSession());
             Assert.Equal("Sign in", account.Button.Text);
+        }
+    }
+
+    [Fact]
+    public void SigningOutEndsTheSessionAndTheInternetShare()
+    {
+        var token = stand.SignIn();
+        stand.Plan("relay-monthly");
+        try
+        {
+            using (var usage = new DesktopUsage())
+            using (var window = Stand.Open(usage))
+            using (var answer = new System.Windows.Forms.Timer { Interval = 100 })
+            {
+                var account = Stand.Field<DesktopAccount>(window, "account");
+                Stand.Wait(() => account.InternetSharingToken != null);
+                var page = WifiTests.Page(window);
+                Stand.Find<CheckBox>(page, "Internet").Checked = true;
+                Stand.Find<Button>(page, "Start sharing").PerformClick();
+                Stand.Wait(() => Stand.All(page).OfType<TextBox>().Single().Text.Length > 0);
+                var helper = Stand.Field<Process>(page, "sender").Id;
+                // The confirmation is modal, so the timer answers it from within its message loop.
+                answer.Tick += delegate
+                {
+                    var confirmation = Application.OpenForms.Cast<Form>().FirstOrDefault(form => form.Text == "Account");
+                    if (confirmation == null) return;
+                    answer.Stop();
+                    Stand.Find<Button>(confirmation, "Yes").PerformClick();
+                };
+                answer.Start();
+                account.Button.ContextMenuStrip.Items.Cast<ToolStripItem>().Single(item => item.Text == "Sign out on this PC").PerformClick();
+                Stand.Wait(() => account.Button.Text == "Sign in" && WifiTests.Shows(page, "Sharing stopped."));
+                Assert.Null(StoredSession());
+                Assert.Throws<ArgumentException>(() => Process.GetProcessById(helper));
+                Assert.Contains("401 Unauthorized", Stand.Request(new Uri(stand.Site).Port, $"GET /_desktop/session HTTP/1.1\r\nHost: 127.0.0.1\r\nAuthorization: Bearer {token}\r\nConnection: close\r\n\r\n"));
+            }
+        }
+        finally
+        {
+            stand.Plan(null);
         }
     }
 

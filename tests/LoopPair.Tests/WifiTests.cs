@@ -2,6 +2,8 @@ using System;
 using System.IO;
 using System.Linq;
 using System.Net.Sockets;
+using System.Reflection;
+using System.Security.Cryptography;
 using System.Text;
 using System.Windows.Forms;
 using Microsoft.Win32;
@@ -17,7 +19,7 @@ public sealed class WifiTests
         this.stand = stand;
     }
 
-    static bool Shows(Control page, string text)
+    internal static bool Shows(Control page, string text)
     {
         return Stand.All(page).Any(control => control.Text == text);
     }
@@ -25,7 +27,7 @@ public sealed class WifiTests
     /// <summary>
     /// Brings the Wi-Fi tab to the front, as its buttons only take clicks there.
     /// </summary>
-    static WifiPage Page(Form window)
+    internal static WifiPage Page(Form window)
     {
         var page = Stand.All(window).OfType<WifiPage>().Single();
         ((TabControl)page.Parent).SelectedTab = page;
@@ -137,6 +139,34 @@ public sealed class WifiTests
                 Environment.SetEnvironmentVariable("CYDEDOR_ACCOUNT_SITE", site);
                 stand.Plan(null);
             }
+        }
+    }
+
+    [Fact]
+    public void PortableBuildUnpacksItsHelperOnceAndReplacesAChangedCopy()
+    {
+        var helper = File.ReadAllBytes(Path.Combine(Stand.Here, "wifi", "CydeDor.Wifi.exe"));
+        string hash;
+        using (var sha = SHA256.Create()) hash = BitConverter.ToString(sha.ComputeHash(helper)).Replace("-", "");
+        var folder = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "CydeDor", "Portable", hash);
+        // The build that carries the helper, loaded beside the plain LoopPair the other tests use.
+        var portable = Assembly.Load(File.ReadAllBytes(Path.Combine(Stand.Here, "portable", "LoopPair.exe")));
+        Func<string> resolve = () => (string)portable.GetType("WifiExecutable").GetMethod("Resolve", BindingFlags.Static | BindingFlags.NonPublic).Invoke(null, null);
+        if (Directory.Exists(folder)) Directory.Delete(folder, true);
+        try
+        {
+            var path = resolve();
+            Assert.Equal(Path.Combine(folder, "CydeDor.Wifi.exe"), path);
+            Assert.Equal(helper, File.ReadAllBytes(path));
+            Assert.Empty(Directory.GetFiles(folder, "*.tmp"));
+            Assert.Equal(path, resolve());
+            File.WriteAllBytes(path, new byte[] { 77, 90 });
+            Assert.Equal(path, resolve());
+            Assert.Equal(helper, File.ReadAllBytes(path));
+        }
+        finally
+        {
+            Directory.Delete(folder, true);
         }
     }
 }
