@@ -117,6 +117,7 @@ internal sealed class DesktopAccount
         catch (HttpRequestException) { }
         catch (OperationCanceledException) { }
         catch (SerializationException) { }
+        catch (InvalidDataException) { }
         catch (IOException) { }
         catch (UnauthorizedAccessException) { }
         catch (System.Security.SecurityException) { }

@@ -1,7 +1,12 @@
 using System;
 using System.Diagnostics;
+using System.IO;
 using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using System.Text;
 using System.Threading;
+using System.Threading.Tasks;
 using System.Windows.Forms;
 using Microsoft.Win32;
 using Xunit;
@@ -48,22 +53,41 @@ public sealed class AccountTests
     }
 
     [Fact]
-    public void RejectedSessionIsClearedWhileAnUnreachableServiceKeepsIt()
+    public void RejectedSessionIsClearedWhileAnUnreachableServiceOrAnEmptyMemberKeepsIt()
     {
         stand.SignIn();
         using (var owner = new Form())
         using (var lifetime = new CancellationTokenSource())
         {
             stand.Stop();
+            var listener = new TcpListener(IPAddress.Loopback, new Uri(stand.Site).Port);
             try
             {
                 var kept = new DesktopAccount(owner, lifetime.Token);
                 Stand.Complete(() => kept.Restore());
                 Assert.NotNull(StoredSession());
                 Assert.Null(kept.SignedInEmail);
+                // A service that accepts the session but names no member leaves it stored as well.
+                listener.Start();
+                var answered = Task.Run(() =>
+                {
+                    using (var client = listener.AcceptTcpClient())
+                    {
+                        var stream = client.GetStream();
+                        var reader = new StreamReader(stream);
+                        while (reader.ReadLine().Length != 0) { }
+                        var reply = Encoding.ASCII.GetBytes("HTTP/1.1 200 OK\r\nContent-Type: application/json\r\nContent-Length: 31\r\nConnection: close\r\n\r\n{\"member\":{\"id\":\"\",\"email\":\"\"}}");
+                        stream.Write(reply, 0, reply.Length);
+                    }
+                });
+                Stand.Complete(() => kept.Restore());
+                Assert.True(answered.IsCompleted);
+                Assert.NotNull(StoredSession());
+                Assert.Null(kept.SignedInEmail);
             }
             finally
             {
+                listener.Stop();
                 stand.Start();
             }
             // The restarted service no longer knows the session.
