@@ -1,12 +1,5 @@
 using System;
-using System.Collections.Concurrent;
 using System.Drawing;
-using System.Drawing.Drawing2D;
-using System.Net.Http;
-using System.Net.Http.Headers;
-using System.Security.Cryptography;
-using System.Runtime.CompilerServices;
-using System.Runtime.Serialization.Json;
 using System.Windows.Forms;
 using Loopback;
 using Windows.Devices.Enumeration;
