@@ -291,7 +291,6 @@ internal sealed class DesktopAccount
         using (var callback = new DesktopCallback())
         using (var stop = CancellationTokenSource.CreateLinkedTokenSource(lifetime))
         {
-            FormClosedEventHandler closed = delegate { stop.Cancel(); };
             string verifier = RandomSecret();
             string state = RandomSecret();
             string challenge;
@@ -381,7 +380,8 @@ internal sealed class DesktopAccount
                         }
                     }
                 };
-                dialog.FormClosed += closed; dialog.ShowDialog(owner);
+                dialog.FormClosed += delegate { stop.Cancel(); };
+                dialog.ShowDialog(owner);
                 // Cancelling after ShowDialog returns ends the callback wait when the user closed
                 // the dialog before the browser answered.
                 stop.Cancel();
@@ -406,8 +406,7 @@ internal sealed class DesktopAccount
     }
     static async Task<Reply> Send(HttpMethod method, string path, string body, string bearer, CancellationToken cancellation)
     {
-        Reply reply = await Send<Reply>(method, path, body, bearer, cancellation);
-        return reply;
+        return await Send<Reply>(method, path, body, bearer, cancellation);
     }
     static async Task<T> Send<T>(HttpMethod method, string path, string body, string bearer, CancellationToken cancellation) where T : class
     {

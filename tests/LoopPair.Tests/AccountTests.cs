@@ -33,7 +33,7 @@ public sealed class AccountTests
         stand.SignIn();
         try
         {
-            foreach (var (plan, summary) in new[] { ((string)null, "Current plan: Free"), ("relay-pro-monthly", "Current plan: CydeDor Pro") })
+            foreach (var (plan, summary) in new[] { (null, "Current plan: Free"), ("relay-pro-monthly", "Current plan: CydeDor Pro") })
             {
                 stand.Plan(plan);
                 using (var usage = new DesktopUsage())
