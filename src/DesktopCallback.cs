@@ -19,19 +19,19 @@ internal async Task Wait(string state,Func<string,Task> signIn,CancellationToken
 using(cancellation.Register(Dispose))while(!cancellation.IsCancellationRequested){
 TcpClient client;try{client=await listener.AcceptTcpClientAsync();}catch(SocketException){cancellation.ThrowIfCancellationRequested();throw;}catch(ObjectDisposedException){cancellation.ThrowIfCancellationRequested();throw;}
 using(client)using(cancellation.Register(client.Close)){
-var stream=client.GetStream();string callback;
+var stream=client.GetStream();string code;
 using(var request=CancellationTokenSource.CreateLinkedTokenSource(cancellation)){
 // A client that connects but stalls gets three seconds before its socket is closed; the read then
 // fails and the loop goes back to accepting the next connection.
 request.CancelAfter(TimeSpan.FromSeconds(3));using(request.Token.Register(client.Close))
 try{
-callback=await ReadCode(stream,state,request.Token);
+code=await ReadCode(stream,state,request.Token);
 } catch(IOException){continue;} catch(ObjectDisposedException){continue;} catch(OperationCanceledException){continue;}}
 cancellation.ThrowIfCancellationRequested();
-if(callback==null){await Reply(stream,"400 Bad Request","This LoopPair sign-in link is invalid.",cancellation);continue;}
+if(code==null){await Reply(stream,"400 Bad Request","This LoopPair sign-in link is invalid.",cancellation);continue;}
 // The sign-in failure is captured first so the browser still gets a failure page before the
 // original exception is rethrown with its stack trace.
-ExceptionDispatchInfo failure=null;try{await signIn(callback);}catch(Exception ex){failure=ExceptionDispatchInfo.Capture(ex);}
+ExceptionDispatchInfo failure=null;try{await signIn(code);}catch(Exception ex){failure=ExceptionDispatchInfo.Capture(ex);}
 if(failure!=null){
 await Reply(stream,"400 Bad Request","Sign-in could not be completed. Return to LoopPair and try again.",cancellation);failure.Throw();}
 await Reply(stream,"200 OK","Signed in to LoopPair. You can close this tab and return to the app.",cancellation);
@@ -44,7 +44,7 @@ int read=await stream.ReadAsync(buffer,length,buffer.Length-length,cancellation)
 // The request headers must end within 8192 bytes; a larger header, or a connection closed early,
 // counts as an invalid link.
 var text=Encoding.ASCII.GetString(buffer,0,length);var end=text.IndexOf("\r\n\r\n",StringComparison.Ordinal);if(end<0)continue;
-using(var reader=new System.IO.StringReader(text.Substring(0,end))){
+using(var reader=new StringReader(text.Substring(0,end))){
 var match=Callback.Match(reader.ReadLine()??"");
 if(!match.Success||!string.Equals(match.Groups[1].Value,state,StringComparison.Ordinal))return null;
 var expected="127.0.0.1:"+Port.ToString(CultureInfo.InvariantCulture);bool host=false;string line;
