@@ -1,6 +1,7 @@
 using System.Globalization;
 using System.Linq;
 using System.Windows.Forms;
+using Microsoft.Win32;
 using Xunit;
 
 [Collection("LoopPair")]
@@ -9,6 +10,8 @@ public sealed class LanguageTests
     [Fact]
     public void ChoosingDeutschTranslatesEveryPartOfTheWindow()
     {
+        using (var key = Registry.CurrentUser.CreateSubKey(@"Software\CydeDor"))
+            key.DeleteValue("DesktopSession", false);
         using (var usage = new DesktopUsage())
         using (var window = Stand.Open(usage))
         {
